@@ -1,0 +1,4 @@
+namespace PELVELIX
+{
+    public delegate void ProgressChangedEvent(object sender, ProgressChangedDetails e);
+}
