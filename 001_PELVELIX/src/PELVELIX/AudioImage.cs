@@ -86,7 +86,7 @@ namespace PELVELIX
 			}
 
 
-			ProcessStartInfo psi = new ProcessStartInfo("sox\\soxi.exe", "-D \"" + src + "\"");
+			ProcessStartInfo psi = new ProcessStartInfo(Path.Combine("sox", "soxi.exe"), "-D \"" + src + "\"");
 			psi.RedirectStandardError = true;
 			psi.RedirectStandardOutput = true;
 			psi.UseShellExecute = false;
@@ -240,7 +240,7 @@ namespace PELVELIX
 
 		private static void invokeSox(string src, string dest)
 		{
-			string path2sox = "sox\\sox.exe";
+			string path2sox = Path.Combine("sox", "sox.exe");
 			string options =
 				"-e signed-integer -b 8 -r 8000 -t raw \"" + dest + "\"";
 			ProcessStartInfo psi = new ProcessStartInfo(path2sox, "\"" + src + "\" " + options);

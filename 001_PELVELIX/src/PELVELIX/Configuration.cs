@@ -75,9 +75,9 @@ namespace PELVELIX
         {
             var config = new Configuration();
             config.ConfigLoaded = br.ReadUInt32();
-            config.Location = Encoding.ASCII.GetString(br.ReadBytes(32));
-            config.Intersection = Encoding.ASCII.GetString(br.ReadBytes(64));
-            config.OrderNumber = Encoding.ASCII.GetString(br.ReadBytes(32));
+            config.Location = Encoding.ASCII.GetString(br.ReadBytes(32)).TrimEnd('\0');
+            config.Intersection = Encoding.ASCII.GetString(br.ReadBytes(64)).TrimEnd('\0');
+            config.OrderNumber = Encoding.ASCII.GetString(br.ReadBytes(32)).TrimEnd('\0');
             config.NightModeEnabled = br.ReadInt32();
             config.NightModeStart = br.ReadInt32();
             config.NightModeEnd = br.ReadInt32();

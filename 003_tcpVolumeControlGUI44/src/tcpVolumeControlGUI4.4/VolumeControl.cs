@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Drawing.Drawing2D;
-using PELVELIX.Configuration;
+using static PELVELIX.Configuration;
 
 namespace WindowsFormsApplication1
 {
