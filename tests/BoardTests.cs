@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
-using System.Linq;
 using FlashMagicARMCortexNET;
 using FTD2XX_NET;
 using PELVELIX;

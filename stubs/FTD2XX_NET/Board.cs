@@ -78,10 +78,9 @@ namespace FTD2XX_NET
                     string value;
                     return _settings.TryGetValue(words[1], out value) ? value : "ERR";
                 case "set":
-                    int number;
                     if (words.Length == 8 && words[1] == "time")
                         return setTime(words);
-                    if (words.Length != 3 || words[1] == "time" || !int.TryParse(words[2], out number))
+                    if (words.Length != 3)
                         return "ERR";
                     _settings[words[1]] = words[2];
                     return "OK";
