@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using PELVELIX;
 using Xunit;
 
@@ -79,6 +81,17 @@ public class AudioImageTests
     {
         FileInfo[] files = { Sine("c.wav", 0.5, 16000, 1), null, Tone(new byte[] { 1 }), Sine("d.wav", 0.25, 32000, 2) };
         Assert.Equal(0.751625, AudioImage.GetTotalLength(files), 6);
+        // soxi prints "0.500000" whatever the user's locale, also where the decimal separator is a comma
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0.751625, AudioImage.GetTotalLength(files), 6);
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
 
         string bad = Path.Combine(Dir, "bad.wav");
         File.WriteAllText(bad, "not audio");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.IO.Ports;
 using FlashMagicARMCortexNET;
 using FTD2XX_NET;
@@ -115,6 +116,15 @@ public class BoardTests
             comm.WriteData(config);
             ConfigurationTests.AssertSame(config, comm.ReadConfig());
             Assert.Equal(config.ToByte(), comm.ReadData(SerialComm.Memory.InternalConfig));
+
+            // a last block shorter than 256 bytes is sent too, padded with 0xFF
+            byte[] odd = new byte[300];
+            odd[299] = 7;
+            comm.WriteData(SerialComm.Memory.InternalConfig, odd);
+            byte[] back = comm.ReadData(SerialComm.Memory.InternalConfig);
+            Assert.Equal(odd, back.Take(300));
+            Assert.All(back.Skip(300), b => Assert.Equal(0xFF, b));
+            Assert.Equal(512, back.Length);
 
             Assert.Throws<NotSupportedException>(() => comm.ReadData(SerialComm.Memory.InternalAudio));
             Assert.Throws<InvalidOperationException>(() => comm.ReadData(SerialComm.Memory.ExternalLog));

@@ -53,5 +53,12 @@ public class ConfigurationTests
         Assert.All(new ArraySegment<byte>(data, 320, 192), b => Assert.Equal(0xFF, b));
 
         AssertSame(config, Configuration.FromByte(data));
+
+        // a string longer than its field is cut to it, and the fields behind it keep their places
+        config.Location = new string('L', 40);
+        Configuration back = Configuration.FromByte(config.ToByte());
+        Assert.Equal(new string('L', 32), back.Location);
+        Assert.Equal(config.Intersection, back.Intersection);
+        Assert.Equal(config.NightModeEnd, back.NightModeEnd);
     }
 }

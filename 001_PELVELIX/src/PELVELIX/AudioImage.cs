@@ -102,7 +102,7 @@ namespace PELVELIX
 			string l = p.StandardOutput.ReadToEnd();
 
 			double d;
-			if (double.TryParse(l, out d))
+			if (double.TryParse(l, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d))
 			{
 				return d;
 			}

@@ -89,6 +89,10 @@ namespace PELVELIX
 
         private void paddCString(List<byte> cstring, int length)
         {
+            if (cstring.Count > length)
+            {
+                cstring.RemoveRange(length, cstring.Count - length);
+            }
             while (cstring.Count < length)
             {
                 cstring.Add(0x00);

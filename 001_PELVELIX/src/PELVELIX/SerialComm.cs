@@ -336,6 +336,11 @@ namespace PELVELIX
             while (br.BaseStream.Position != br.BaseStream.Length)
             {
                 byte[] blockdata = br.ReadBytes(256);
+                //pad the last block to 256
+                if (blockdata.Length < 256)
+                {
+                    blockdata = blockdata.Concat(Enumerable.Repeat((byte)0xFF, 256 - blockdata.Length)).ToArray();
+                }
                 if (blockdata.Length == 256)
                 {
                     _sendBlock(blockdata);
