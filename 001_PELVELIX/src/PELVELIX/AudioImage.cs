@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Diagnostics;
-using System.Linq;
 
 namespace PELVELIX
 {
@@ -159,7 +158,6 @@ namespace PELVELIX
 		{
 
 			string tempfilename = string.Empty;
-			string progresslog = string.Empty;
 			string psrcfilename;
 
 			if (finfo.Extension == ".tone")
@@ -215,7 +213,6 @@ namespace PELVELIX
 		private static void writeFiles(FileInfo[] files, int[] offsets, int[] lengths, BinaryWriter bw)
 		{
 			int entries = files.Length;
-			long superold = bw.BaseStream.Length;
 			for (int i = 0; i < entries; i++)
 			{
 				long old = bw.BaseStream.Length;
