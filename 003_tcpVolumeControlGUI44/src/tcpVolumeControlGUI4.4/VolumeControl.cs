@@ -138,13 +138,13 @@ namespace WindowsFormsApplication1
 
         private void updateBounds()
         {
-            MinBounds = new Rectangle(new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + 2 * BoundMargin, YLogicaltoPhystical(_min) - BoundMargin),
+            MinBounds = new Rectangle(new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + 2 * BoundMargin, YLogicaltoPhysical(_min) - BoundMargin),
                                         new Size(EdgeMargin - 2 * BoundMargin, 2 * BoundMargin));
-            MaxBounds = new Rectangle(new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + 2 * BoundMargin, YLogicaltoPhystical(_max) - BoundMargin),
+            MaxBounds = new Rectangle(new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + 2 * BoundMargin, YLogicaltoPhysical(_max) - BoundMargin),
                                         new Size(EdgeMargin - 2 * BoundMargin, 2 * BoundMargin));
-            ABounds = new Rectangle(new Point(ClientRectangle.Left + GraphMargin + EdgeMargin - BoundMargin, YLogicaltoPhystical(_A) - BoundMargin),
+            ABounds = new Rectangle(new Point(ClientRectangle.Left + GraphMargin + EdgeMargin - BoundMargin, YLogicaltoPhysical(_A) - BoundMargin),
                                         new Size(2 * BoundMargin, 2 * BoundMargin));
-            BBounds = new Rectangle(new Point(ClientRectangle.Right - GraphMargin - EdgeMargin - BoundMargin, YLogicaltoPhystical(_B) - BoundMargin),
+            BBounds = new Rectangle(new Point(ClientRectangle.Right - GraphMargin - EdgeMargin - BoundMargin, YLogicaltoPhysical(_B) - BoundMargin),
                                             new Size(2 * BoundMargin, 2 * BoundMargin));
         }
 
@@ -152,8 +152,8 @@ namespace WindowsFormsApplication1
         {
             base.OnPaint(e);
 
-            int minline = YLogicaltoPhystical(_min);
-            int maxline = YLogicaltoPhystical(_max);
+            int minline = YLogicaltoPhysical(_min);
+            int maxline = YLogicaltoPhysical(_max);
 
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
@@ -190,8 +190,8 @@ namespace WindowsFormsApplication1
                 p2 = new Point(ClientRectangle.Right - GraphMargin - EdgeMargin, ClientRectangle.Bottom - GraphMargin);//right inner
                 e.Graphics.DrawLine(grid, p1, p2);
 
-                p1 = new Point(ClientRectangle.Left + GraphMargin, YLogicaltoPhystical(OffThreshold));
-                p2 = new Point(ClientRectangle.Right - GraphMargin, YLogicaltoPhystical(OffThreshold));//off line
+                p1 = new Point(ClientRectangle.Left + GraphMargin, YLogicaltoPhysical(OffThreshold));
+                p2 = new Point(ClientRectangle.Right - GraphMargin, YLogicaltoPhysical(OffThreshold));//off line
                 e.Graphics.DrawLine(grid, p1, p2);
             }
 
@@ -210,8 +210,8 @@ namespace WindowsFormsApplication1
                     p2 = new Point(ClientRectangle.Right - GraphMargin, maxline);
                     e.Graphics.DrawLine(ends, p1, p2);
 
-                    p1 = new Point(ClientRectangle.Right - GraphMargin - EdgeMargin, YLogicaltoPhystical(_B));
-                    p2 = new Point(ClientRectangle.Left + GraphMargin + EdgeMargin, YLogicaltoPhystical(_A));
+                    p1 = new Point(ClientRectangle.Right - GraphMargin - EdgeMargin, YLogicaltoPhysical(_B));
+                    p2 = new Point(ClientRectangle.Left + GraphMargin + EdgeMargin, YLogicaltoPhysical(_A));
                     e.Graphics.DrawLine(ends, p1, p2);
 
 
@@ -269,14 +269,14 @@ namespace WindowsFormsApplication1
                                 //draw a label
                                 using (Brush b = new SolidBrush(Color.Black))
                                 {
-                                    e.Graphics.DrawString(_getLabel(_A), f, b, GraphMargin, YLogicaltoPhystical(_A) - BoundMargin, new StringFormat());
+                                    e.Graphics.DrawString(_getLabel(_A), f, b, GraphMargin, YLogicaltoPhysical(_A) - BoundMargin, new StringFormat());
                                     e.Graphics.DrawString(_getLabel(_B), f, b, ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin,
-                                                                                YLogicaltoPhystical(_B) - BoundMargin, new StringFormat());
-                                    e.Graphics.DrawString(_getLabel(_min), f, b, ClientRectangle.Right - GraphMargin, YLogicaltoPhystical(_min) - BoundMargin, new StringFormat());
-                                    e.Graphics.DrawString("min", f, b, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhystical(_min) - BoundMargin, new StringFormat());
+                                                                                YLogicaltoPhysical(_B) - BoundMargin, new StringFormat());
+                                    e.Graphics.DrawString(_getLabel(_min), f, b, ClientRectangle.Right - GraphMargin, YLogicaltoPhysical(_min) - BoundMargin, new StringFormat());
+                                    e.Graphics.DrawString("min", f, b, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhysical(_min) - BoundMargin, new StringFormat());
 
-                                    e.Graphics.DrawString(_getLabel(_max), f, b, ClientRectangle.Right - GraphMargin, YLogicaltoPhystical(_max) - BoundMargin, new StringFormat());
-                                    e.Graphics.DrawString("max", f, b, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhystical(_max) - BoundMargin, new StringFormat());
+                                    e.Graphics.DrawString(_getLabel(_max), f, b, ClientRectangle.Right - GraphMargin, YLogicaltoPhysical(_max) - BoundMargin, new StringFormat());
+                                    e.Graphics.DrawString("max", f, b, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhysical(_max) - BoundMargin, new StringFormat());
 
                                     StringFormat middle = new StringFormat();
                                     middle.Alignment = StringAlignment.Center;
@@ -305,7 +305,7 @@ namespace WindowsFormsApplication1
             return s;
         }
 
-        private int YLogicaltoPhystical(int logical)
+        private int YLogicaltoPhysical(int logical)
         {
             double p = ClientRectangle.Bottom - 1.0 * GraphMargin - (ClientRectangle.Height - 2.0 * GraphMargin) * (logical - GraphMin) / (GraphMax - GraphMin);
             return (int)p;
