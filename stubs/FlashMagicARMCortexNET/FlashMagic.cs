@@ -1,6 +1,6 @@
 // Stand-in for Flash Magic's .NET API (FlashMagicARMCortexNET), written from its caller Firmware.cs; not
 // Flash Magic's code. It plays the programmer and the LPC2368: the chip's 512 KB flash is kept in memory,
-// Intel HEX files are really read, written and verified. FMException comes from 002_part/src/ARMFiles1.cs.
+// Intel HEX files are really read, written and verified. FMException comes from FlashMagicARMCortexNET/FMException.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
